@@ -28,13 +28,22 @@ namespace BelneFen.Importer
         // and their own lock records them.
         public const string StandaloneRoot = "Assets/BelneFen/Imported";
 
-        private static readonly Regex EditorApiRe;
-        private static readonly string[] RuntimePlatforms;
-        private static readonly Regex MetaGuidRe;
-        private static readonly Regex PackageIdRe;
-        private static readonly Regex NamespaceRe2;
-        private static readonly Regex RefGuidRe;
-        private static readonly Regex RefNameRe;
+        // the Root Namespace prefix a world asmdef needs; the store window checks and names the same one.
+        public const string WorldNamespacePrefix = "DorranixSpace.Worlds.";
+
+        // a "using UnityEditor...;" directive or a qualified UnityEditor.X reference.
+        private static readonly Regex EditorApiRe = new Regex(@"^\s*using\s+(static\s+)?(\w+\s*=\s*)?UnityEditor\b|\bUnityEditor\.\w", RegexOptions.Multiline);
+        // the runtime players an asmdef's platform lists name; excluding all of them leaves only the Editor.
+        private static readonly string[] RuntimePlatforms =
+        {
+            "Android", "iOS", "LinuxStandalone64", "macOSStandalone", "WebGL", "WindowsStandalone32", "WindowsStandalone64"
+        };
+        private static readonly Regex MetaGuidRe = new Regex(@"^guid:\s*([0-9a-fA-F]{32})\s*$", RegexOptions.Multiline);
+        // lowercase author.name, each part usable in a folder, namespace and assembly name.
+        private static readonly Regex PackageIdRe = new Regex(@"^[a-z0-9_]+(\.[a-z0-9_]+)+$");
+        internal static readonly Regex NamespaceRe2 = new Regex(@"^[A-Za-z_][A-Za-z0-9_]*(\.[A-Za-z_][A-Za-z0-9_]*)*$");
+        private static readonly Regex RefGuidRe = new Regex(@"^[0-9a-f]{32}$");
+        private static readonly Regex RefNameRe = new Regex(@"^[A-Za-z0-9_][A-Za-z0-9_.\-]*$");
 
         private static Exception TooLarge() =>
             new Exception("package decompresses too large (over " + (MaxUncompressedBytes / (1024 * 1024)) + " MB); refusing to install.");

@@ -12,8 +12,8 @@ namespace BelneFen.Importer {
     // BelneFen client.
     //
     // Security hardening:
-    //   * The server is FIXED to DefaultServerUrl — it can never be switched.
-    //   * Plain http is rejected. TLS is mandatory.
+    //   * The server is BelnezaConfig.StoreUrl, the one store every window talks to.
+    //   * Plain http is rejected for a remote host. TLS is mandatory there.
     //
     // Verifies the archive SHA-256 against the store listing before returning it.
     public static class BelnezaStoreClient {
@@ -23,8 +23,8 @@ namespace BelneFen.Importer {
         // before the body is read, and the read itself is bounded).
         public const long MaxDownloadBytes = 64L * 1024 * 1024; // 64 MB
 
-        // The one store. Not persisted, not switchable.
-        public static string ServerUrl { get { return DefaultServerUrl; } }
+        // The one store, shared with every window. Not persisted.
+        public static string ServerUrl { get { return BelnezaConfig.StoreUrl; } }
 
         public static StoreListResponse ListPackages() {
             RequireSafeUrl();
@@ -180,8 +180,8 @@ namespace BelneFen.Importer {
             Uri u;
             if (!Uri.TryCreate(ServerUrl, UriKind.Absolute, out u)) throw new Exception("invalid server URL: " + ServerUrl);
             bool loopback = u.IsLoopback || u.Host == "localhost";
-            // Plain http is allowed only for a loopback host. DefaultServerUrl is https, so this
-            // check passes for the fixed store.
+            // Plain http is allowed only for a loopback host. The default store URL is https, so
+            // this check passes for it.
             if (u.Scheme != Uri.UriSchemeHttps && !loopback)
                 throw new Exception("refusing to use a plain-http store URL for a remote host; use https://");
         }

@@ -145,8 +145,8 @@ namespace BelneFen.Importer
 
             bool pinned = !string.IsNullOrEmpty(BelnezaPackageInstaller.GetWorldOverrideGuid());
             // Drops the common prefix for the button label and shows any other root in full.
-            string shortNs = _world != null && _world.rootNamespace.StartsWith("SomniumSpace.Worlds.")
-                ? _world.rootNamespace.Substring("SomniumSpace.Worlds.".Length)
+            string shortNs = _world != null && _world.rootNamespace.StartsWith(BelnezaPackageInstaller.WorldNamespacePrefix)
+                ? _world.rootNamespace.Substring(BelnezaPackageInstaller.WorldNamespacePrefix.Length)
                 : (_world != null ? _world.rootNamespace : null);
             string label = _world != null
                 ? ((pinned ? "● " : "") + shortNs)
@@ -154,12 +154,12 @@ namespace BelneFen.Importer
             string tip = _world != null
                 ? ((pinned ? "Pinned manually. " : "Auto-detected. ") + _world.rootNamespace + "\n" +
                    "Installs to " + BelnezaPackageInstaller.InstallRootFor(_world) + ".\nClick to change or re-detect.")
-                : "No SomniumSpace.Worlds.* asmdef found. Click to choose one, or drag your world's .asmdef into the field.";
+                : "No " + BelnezaPackageInstaller.WorldNamespacePrefix + "* asmdef found. Click to choose one, or drag your world's .asmdef into the field.";
             if (GUILayout.Button(new GUIContent(label + "  ▾", tip), BelnezaStyle.SecondaryBtn))
                 ShowWorldMenu();
 
             // Manual override — drop/pick ANY .asmdef to treat its assembly as "your world". Authoritative
-            // if its root is SomniumSpace.Worlds.* (or has none). Catches the common auto-detect miss
+            // if its root is DorranixSpace.Worlds.* (or has none). Catches the common auto-detect miss
             // (a plain `Assembly-CSharp` world whose asmdef has rootNamespace "") and lets you try any asmdef.
             AssemblyDefinitionAsset currentAsset = (_world != null && !string.IsNullOrEmpty(_world.asmdefGuid))
                 ? AssetDatabase.LoadAssetAtPath<AssemblyDefinitionAsset>(AssetDatabase.GUIDToAssetPath(_world.asmdefGuid)) : null;
@@ -173,7 +173,7 @@ namespace BelneFen.Importer
             if (GUILayout.Button("Refresh", BelnezaStyle.PrimaryBtn, GUILayout.Width(80))) RefreshList();
             EditorGUILayout.EndHorizontal();
 
-            // One-click world fix: if the detected world's Root Namespace isn't SomniumSpace.Worlds.*,
+            // One-click world fix: if the detected world's Root Namespace isn't DorranixSpace.Worlds.*,
             // packages can't install. Offering the repair here avoids the failure mode entirely.
             if (_world != null && !BelnezaPackageInstaller.WorldRootValid(_world))
             {
@@ -184,7 +184,7 @@ namespace BelneFen.Importer
                 string fixRoot = BelnezaPackageInstaller.SuggestWorldRoot(_world);
                 GUILayout.Label("This world's Root Namespace is '" +
                     (string.IsNullOrEmpty(_world.rootNamespace) ? "(empty)" : _world.rootNamespace) +
-                    "'. Somnium needs 'SomniumSpace.Worlds.*' before packages can install.", BelnezaStyle.Meta);
+                    "'. Somnium needs '" + BelnezaPackageInstaller.WorldNamespacePrefix + "*' before packages can install.", BelnezaStyle.Meta);
                 GUILayout.FlexibleSpace();
                 if (GUILayout.Button(new GUIContent("Fix world namespace",
                         "Sets the Root Namespace on your world asmdef to '" + fixRoot + "'."), BelnezaStyle.PrimaryBtn, GUILayout.Width(150)))
@@ -229,7 +229,7 @@ namespace BelneFen.Importer
                 _world = BelnezaPackageInstaller.DetectWorld();
                 ReloadInstalled();
                 SetStatus(_world != null ? "Auto-detect  ->  " + _world.rootNamespace
-                          : "No SomniumSpace.Worlds.* asmdef found under Assets.", _world == null);
+                          : "No " + BelnezaPackageInstaller.WorldNamespacePrefix + "* asmdef found under Assets.", _world == null);
             });
 
             var worlds = BelnezaPackageInstaller.DetectWorlds();
@@ -253,7 +253,7 @@ namespace BelneFen.Importer
         }
 
         // Pin ANY .asmdef as the world — the fix for a failed detection when your project has no
-        // SomniumSpace.Worlds.* asmdef. Loose parse so even a root-less asmdef works; it must still have a name.
+        // DorranixSpace.Worlds.* asmdef. Loose parse so even a root-less asmdef works; it must still have a name.
         private void PinAsmdef(string path)
         {
             var w = BelnezaPackageInstaller.WorldFromAsmdefLoose(path);
@@ -266,11 +266,11 @@ namespace BelneFen.Importer
             BelnezaPackageInstaller.SetWorldOverride(w.asmdefGuid);
             _world = w;
             ReloadInstalled();
-            // A root outside SomniumSpace.Worlds.* is still pinned but reported as an error-styled
+            // A root outside DorranixSpace.Worlds.* is still pinned but reported as an error-styled
             // warning.
-            if (!w.rootNamespace.StartsWith("SomniumSpace.Worlds."))
-                SetStatus("Pinned " + w.rootNamespace + " — note: its root doesn't start with SomniumSpace." +
-                    "Worlds., which Somnium requires for world uploads.", true);
+            if (!BelnezaPackageInstaller.WorldRootValid(w))
+                SetStatus("Pinned " + w.rootNamespace + " — note: its root doesn't start with " + BelnezaPackageInstaller.WorldNamespacePrefix +
+                    ", which Somnium requires for world uploads.", true);
             else
                 SetStatus("World pinned: " + w.rootNamespace + "  ->  installs to "
                           + BelnezaPackageInstaller.InstallRootFor(w), false);
@@ -629,7 +629,7 @@ namespace BelneFen.Importer
                     Repaint();
                     // The category is looked up in the loaded listings and is null for a
                     // dependency that is not among them.
-                    BelnezaPackageInstaller.Install(BelnezaStoreClient.DownloadPackage(dep.id, dep.version, dep.archiveSha, dep.signature), _world, autoUpdate: false, category: CategoryForId(dep.id));
+                    BelnezaPackageInstaller.Install(BelnezaStoreClient.DownloadPackage(dep.id, dep.version, dep.archiveSha, dep.signature), _world, replaceExisting: false, categoryOverride: CategoryForId(dep.id));
                     // Reloading after each dependency keeps the card badges accurate even if a
                     // later step fails partway through.
                     ReloadInstalled();
@@ -637,7 +637,7 @@ namespace BelneFen.Importer
                 SetStatus("Downloading " + pkg.id + "…", false);
                 Repaint();
                 var got = BelnezaStoreClient.DownloadPackage(pkg.id, pkg.version, pkg.archiveSha, pkg.signature);
-                var rec = BelnezaPackageInstaller.Install(got, _world, autoUpdate: false, category: pkg.category);
+                var rec = BelnezaPackageInstaller.Install(got, _world, replaceExisting: false, categoryOverride: pkg.category);
                 ReloadInstalled();
                 // World-bound and standalone installs are told apart only by this folder prefix.
                 bool worldPkg = !rec.folder.StartsWith("Assets/BelneFen/Imported");

@@ -346,7 +346,7 @@ namespace BelneFen.Publisher
         /// address — so the bearer token is never sent in cleartext to a remote host.</summary>
         private bool TokenTransportOk()
         {
-            if (!Uri.TryCreate(StoreUrl, UriKind.Absolute, out var u)) { _status = "ERROR: invalid server URL."; return false; }
+            if (!Uri.TryCreate(BelnezaConfig.StoreUrl, UriKind.Absolute, out var u)) { _status = "ERROR: invalid server URL."; return false; }
             // IsLoopback covers loopback IP addresses. The host-name test also accepts "localhost"
             // written by name.
             bool local = u.IsLoopback || u.Host == "localhost";
@@ -474,7 +474,7 @@ namespace BelneFen.Publisher
                     imgContent.Headers.ContentType = new MediaTypeHeaderValue(mime);
                     form.Add(imgContent, "image", "screenshot" + (mime == "image/jpeg" ? ".jpg" : ".png"));
                 }
-                var resp = http.PostAsync(StoreUrl.TrimEnd('/') + "/api/packages", form).Result;
+                var resp = http.PostAsync(BelnezaConfig.StoreUrl.TrimEnd('/') + "/api/packages", form).Result;
                 var body = resp.Content.ReadAsStringAsync().Result;
                 // Only 201 counts as success. Any other status, including 200, shows the raw body
                 // as an error.

@@ -1,3 +1,5 @@
+using System;
+
 namespace BelneFen.Shared
 {
     /// <summary>
@@ -7,6 +9,10 @@ namespace BelneFen.Shared
     {
         // Single source for every window: StoreBrowser, Account tab, and Updater
         // all read this instead of each keeping their own copy.
-        public const string StoreUrl = "https://belneza.example";
+        public const string DefaultStoreUrl = "https://belneza.example";
+
+        // BELNEZA_STORE_URL, when set, points the whole toolset at another store (a local one for tests).
+        public static string StoreUrl =>
+            Environment.GetEnvironmentVariable("BELNEZA_STORE_URL") is string url && url.Length > 0 ? url : DefaultStoreUrl;
     }
 }

@@ -92,15 +92,15 @@ namespace BelneFen.Tools
             GUILayout.Label("BELNEZA TOOLS", BelnezaStyle.SectionLabel);
             EditorGUILayout.Space(2);
             EditorGUILayout.BeginHorizontal();
-            GUILayout.Label((BelnezaVersion.UpdateAvailable ? "Installed v" + BelnezaVersion.Installed + "   ·   v" + BelnezaVersion.Latest + " available"
-                                                          : "Installed v" + BelnezaVersion.Installed + (BelnezaVersion.Checked ? "   ·   up to date" : "")), BelnezaStyle.Meta);
+            GUILayout.Label((BelnezaVersion.UpdateAvailable ? "Installed v" + BelnezaVersion.Current + "   ·   v" + BelnezaVersion.Latest + " available"
+                                                          : "Installed v" + BelnezaVersion.Current + (BelnezaVersion.Checked ? "   ·   up to date" : "")), BelnezaStyle.Meta);
             GUILayout.FlexibleSpace();
             if (GUILayout.Button("Check", BelnezaStyle.SecondaryBtn, GUILayout.Width(64)))
             {
                 BelnezaVersion.Check();
                 SetStatus(BelnezaVersion.UpdateAvailable
                     ? "Update available: v" + BelnezaVersion.Latest + "."
-                    : "You're on the latest version (v" + BelnezaVersion.Installed + ").", false);
+                    : "You're on the latest version (v" + BelnezaVersion.Current + ").", false);
             }
             if (BelnezaVersion.UpdateAvailable && GUILayout.Button("Update Belneza Tools", BelnezaStyle.PrimaryBtn, GUILayout.Width(160)))
                 UpdateTools();
@@ -400,7 +400,7 @@ namespace BelneFen.Tools
             {
                 // The trailing slash is trimmed so the path, which starts with "/", never produces
                 // "//".
-                var req = new HttpRequestMessage(method, StoreUrl.TrimEnd('/') + path);
+                var req = new HttpRequestMessage(method, BelnezaConfig.StoreUrl.TrimEnd('/') + path);
                 req.Headers.Add("Authorization", "Bearer " + BelnezaCredentials.Token);
                 if (jsonBody != null) req.Content = new StringContent(jsonBody, Encoding.UTF8, "application/json");
                 // These .Result calls block the editor until the response arrives or the 30 s
