@@ -1179,7 +1179,7 @@ namespace BelneFen.Importer
         /// </summary>
         private static readonly HashSet<string> TextAssetExts = new HashSet<string>(new[]
         {
-            ".cs", ".asmdef", ".json", ".txt", ".md", ".asset", ".prefab", ".mat",
+            ".cs", ".asmdef", ".json", ".txt", ".md", ".asset", ".prefab", ".mat", ".meta",
             ".anim", ".controller", ".unity", ".shader", ".cginc", ".hlsl", ".uss", ".uxml"
         }, StringComparer.OrdinalIgnoreCase);
         /// <summary>
