@@ -7,6 +7,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using UnityEditor;
 
@@ -19,6 +20,7 @@ namespace UnityStandIn
         readonly TextReader _in;
         readonly TextWriter _out;
         readonly Assembly _editor = Assembly.Load(new AssemblyName("BelneFen.Editor"));
+        static Dictionary<FieldInfo, object> _initialStatics;   // the editor assembly's statics as first loaded
         Screen _last;
         EditorWindow _lastWindow;
 
@@ -38,12 +40,25 @@ namespace UnityStandIn
         /// Opens the project, then reads commands until quit or the end of input.
         public void Run(string projectFolder)
         {
+            Open(projectFolder);
+            string line;
+            while ((line = _in.ReadLine()) != null && Command(line.Trim())) { }
+            Close();
+        }
+
+        /// The last screen shown.
+        public Screen LastScreen => _last;
+
+        public void Open(string projectFolder)
+        {
             Directory.SetCurrentDirectory(projectFolder);
             Load();
             _out.WriteLine("Unity editor stand-in: project " + Directory.GetCurrentDirectory() + "\n" + Help);
-            string line;
-            while ((line = _in.ReadLine()) != null && Command(line.Trim()))
-                Pump();
+        }
+
+        /// Disables the open windows and ends the session.
+        public void Close()
+        {
             foreach (var w in Gui.Windows.ToList()) Gui.Send(w, "OnDisable");
             Gui.ResetSession();
         }
@@ -55,12 +70,17 @@ namespace UnityStandIn
             Gui.ResetSession();
             Gui.Out = _out;
             Gui.Ask = Ask;
-            foreach (var t in _editor.GetTypes().Where(t => !t.ContainsGenericParameters))
+            if (_initialStatics == null)
             {
-                foreach (var f in t.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                    if (!f.IsLiteral && !f.IsInitOnly) f.SetValue(null, f.FieldType.IsValueType ? Activator.CreateInstance(f.FieldType) : null);
-                t.TypeInitializer?.Invoke(null, null);
+                _initialStatics = new Dictionary<FieldInfo, object>();
+                foreach (var t in _editor.GetTypes().Where(t => !t.ContainsGenericParameters))
+                {
+                    RuntimeHelpers.RunClassConstructor(t.TypeHandle);
+                    foreach (var f in t.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                        if (!f.IsLiteral && !f.IsInitOnly) _initialStatics[f] = f.GetValue(null);
+                }
             }
+            foreach (var kv in _initialStatics) kv.Key.SetValue(null, kv.Value);
             AssetDatabase.Refresh();
             foreach (var m in Methods<InitializeOnLoadMethodAttribute>()) m.Invoke(null, null);
         }
@@ -80,8 +100,14 @@ namespace UnityStandIn
             return string.IsNullOrWhiteSpace(answer) ? null : answer.Trim();
         }
 
-        /// Carries out one command line; false ends the session.
+        /// Carries out one command line, then pumps an update; false ends the session.
         public bool Command(string line)
+        {
+            try { return Execute(line.Trim()); }
+            finally { Pump(); }
+        }
+
+        bool Execute(string line)
         {
             if (line.Length == 0 || line.StartsWith("#")) return true;
             var parts = line.Split(' ', 3, StringSplitOptions.RemoveEmptyEntries);

@@ -202,6 +202,8 @@ namespace UnityStandIn
         public string[] Options;
         public Type ObjectType;
         internal Line.Item Item;
+        /// How the screen shows it, "[n] <Refresh>" for a button.
+        public string Text => Item.Text;
     }
 
     public class Line
