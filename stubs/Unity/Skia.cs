@@ -10,22 +10,25 @@ namespace UnityStandIn
         static SKBitmap ToBitmap(Texture t)
         {
             var bmp = new SKBitmap(t.width, t.height, SKColorType.Rgba8888, SKAlphaType.Unpremul);
+            var px = new SKColor[t.width * t.height];
             for (int y = 0; y < t.height; y++)
                 for (int x = 0; x < t.width; x++)
                 {
                     var c = t.pixels[(t.height - 1 - y) * t.width + x];   // Unity's rows run bottom-up
-                    bmp.SetPixel(x, y, new SKColor(B(c.r), B(c.g), B(c.b), B(c.a)));
+                    px[y * t.width + x] = new SKColor(B(c.r), B(c.g), B(c.b), B(c.a));
                 }
+            bmp.Pixels = px;
             return bmp;
         }
 
         static void FromBitmap(SKBitmap bmp, Texture t)
         {
             t.Resize(bmp.Width, bmp.Height);
+            var px = bmp.Pixels;
             for (int y = 0; y < bmp.Height; y++)
                 for (int x = 0; x < bmp.Width; x++)
                 {
-                    var c = bmp.GetPixel(x, y);
+                    var c = px[y * bmp.Width + x];
                     t.pixels[(bmp.Height - 1 - y) * bmp.Width + x] = new UnityEngine.Color(c.Red / 255f, c.Green / 255f, c.Blue / 255f, c.Alpha / 255f);
                 }
         }

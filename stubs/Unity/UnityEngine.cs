@@ -110,6 +110,7 @@ namespace UnityEngine
         static readonly JsonSerializerOptions Options = new JsonSerializerOptions
         {
             IncludeFields = true,
+            Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping,
             NumberHandling = System.Text.Json.Serialization.JsonNumberHandling.AllowReadingFromString,
             TypeInfoResolver = new DefaultJsonTypeInfoResolver
             {

@@ -101,7 +101,7 @@ namespace BelneFen.Tests
 
         public string Click(string label, params string[] answers) => Do("click " + N(label), answers);
         public string Click(string label, int skip, params string[] answers) => Do("click " + N(label, skip), answers);
-        public string Type(string label, string text) => Do("type " + N(label) + " " + text);
+        public string Type(string label, string text, int skip = 0) => Do("type " + N(label, skip) + " " + text);
         public string Pick(string label, string option) => Do("pick " + N(label) + " " + option);
         public string Drop(string label, string assetPath) => Do("drop " + N(label) + " " + assetPath);
 

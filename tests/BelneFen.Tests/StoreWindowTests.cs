@@ -60,6 +60,7 @@ namespace BelneFen.Tests
             Assert.Contains("No packages loaded.", h.Do("menu BelneFen/BelneFen"));
             var all = h.Click("<Refresh>");
             Assert.Contains("(info) 3 package(s).", all);
+            Assert.Contains("<Install> (disabled)  needs a world", all);
             Assert.Contains("<image 64x48>\nalice.tree  v1.0.0  other  by alice\nalice.tree\nAbout alice.tree\n0 installs   ·   ", all);
             Assert.Matches(@"alice\.tree[\s\S]*installs   ·   \d+\.\d KB  no ratings  \[\d+\] <Install>", all);
             var byName = h.Type("text:", "TREE");
