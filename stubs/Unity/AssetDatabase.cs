@@ -172,7 +172,6 @@ namespace UnityEditor
                     obj = tex;
                 }
                 else obj = (UnityEngine.Object)Activator.CreateInstance(t);
-                obj.name = Path.GetFileNameWithoutExtension(path);
                 obj.assetGuid = guid;
                 _loaded[guid] = obj;
             }

@@ -31,8 +31,6 @@ namespace UnityEditor
         public Vector2 minSize;
         public Rect position = new Rect(0, 0, 640, 800);
         public bool wantsMouseMove;
-        /// How often Repaint was asked for; the host reads it.
-        public int repaintCount;
 
         /// Makes the window once (OnEnable), then returns the open one; either way it gets focus.
         public static T GetWindow<T>(string title) where T : EditorWindow
@@ -58,7 +56,8 @@ namespace UnityEditor
             Gui.Send(this, "OnFocus");
         }
 
-        public void Repaint() { repaintCount++; }
+        /// The host draws a window when it is shown, so there is nothing to schedule.
+        public void Repaint() { }
     }
 
     /// The scene view: its camera stands in for the engine's renderer.

@@ -13,7 +13,6 @@ namespace UnityEngine
 {
     public class Object
     {
-        public string name;
         public HideFlags hideFlags;
         // The asset's GUID when it was loaded through the AssetDatabase, so a moved asset keeps it.
         internal string assetGuid;
