@@ -263,7 +263,7 @@ namespace BelneFen.Importer
         }
 
         // crude regex reader for a JSON string field; enough for asmdef files.
-        private static string ReadJsonString(string json, string field)
+        internal static string ReadJsonString(string json, string field)
         {
             // Returns the first match anywhere in the text. Values containing escaped quotes are
             // not read.
@@ -827,7 +827,7 @@ namespace BelneFen.Importer
             return !string.IsNullOrEmpty(csText) && EditorApiRe.IsMatch(csText);
         }
 
-        private static List<string> JsonStringArray(string json, string field)
+        internal static List<string> JsonStringArray(string json, string field)
         {
             // Reads the first array with that field name. Empty strings are skipped, and a missing
             // field gives an empty list.

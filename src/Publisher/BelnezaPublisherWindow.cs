@@ -143,7 +143,7 @@ namespace BelneFen.Publisher
             {
                 // Multiline lets ^ match at every line start. Only the first match in each file is
                 // collected.
-                var m = Regex.Match(File.ReadAllText(file), @"^\s*namespace\s+([A-Za-z_][\w\.]*)", RegexOptions.Multiline);
+                var m = BelnezaPackageBuilder.CsNamespaceRe.Match(File.ReadAllText(file));
                 if (m.Success) found.Add(m.Groups[1].Value);
             }
             if (found.Count == 0) return null;
