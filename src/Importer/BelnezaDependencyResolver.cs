@@ -36,7 +36,14 @@ namespace BelneFen.Importer
             HashSet<string> done,
             HashSet<string> inFlight)
         {
-            if (done.Contains(id)) return;
+            if (done.Contains(id))
+            {
+                // A package reached again must also satisfy this dependent's range.
+                string have = order.Find(p => p.id == id)?.version ?? installed.packages.Find(p => p.id == id)?.version;
+                if (!Satisfies(have, range))
+                    throw new Exception($"Version conflict on {id}: {have} does not satisfy '{range}'.");
+                return;
+            }
             if (inFlight.Contains(id))
                 throw new Exception($"Dependency cycle involving {id}");
 

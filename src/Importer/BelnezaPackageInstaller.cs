@@ -241,9 +241,9 @@ namespace BelneFen.Importer
             return SerializedAssetExts.Contains(Path.GetExtension(path));
         }
 
-        // a fresh GUID for every package .meta whose GUID exists in this project.
+        // a fresh GUID for every package .meta whose GUID exists in this project outside dest.
         private static Dictionary<string, string> BuildGuidRemap(BelnezaManifest manifest,
-            Dictionary<string, byte[]> fileData)
+            Dictionary<string, byte[]> fileData, string dest)
         {
             var remap = new Dictionary<string, string>();
             foreach (var f in manifest.files)
@@ -253,8 +253,9 @@ namespace BelneFen.Importer
                 var m = MetaGuidRe.Match(text);
                 if (!m.Success) continue;
                 string oldGuid = m.Groups[1].Value;
+                string owner = AssetDatabase.GUIDToAssetPath(oldGuid);
                 if (!remap.ContainsKey(oldGuid)
-                    && !string.IsNullOrEmpty(AssetDatabase.GUIDToAssetPath(oldGuid)))
+                    && !string.IsNullOrEmpty(owner) && !owner.StartsWith(dest + "/", StringComparison.OrdinalIgnoreCase))
                 {
                     remap[oldGuid] = Guid.NewGuid().ToString("N");
                 }
@@ -482,10 +483,9 @@ namespace BelneFen.Importer
                         rel = rel.Substring(0, rel.Length - ".meta".Length);
                         preservedAsmdefGuids[rel] = g.Groups[1].Value;
                     }
-                    // The old folder is deleted before BuildGuidRemap runs, so the previous
-                    // install's GUIDs no longer resolve and are not counted as collisions. The
-                    // preserved-GUID pass then maps the new .meta GUIDs back onto them.
-                    AssetDatabase.DeleteAsset(dest);
+                    // The old folder stays until every check has passed, and BuildGuidRemap
+                    // does not count its GUIDs as collisions. The preserved-GUID pass then maps
+                    // the new .meta GUIDs back onto them.
                 }
                 if (existing != null) lck.packages.Remove(existing);
             }
@@ -516,7 +516,7 @@ namespace BelneFen.Importer
                 }
             }
             string baked = needsWorld ? BakedNamespaceFor(world.rootNamespace, manifest.id) : manifest.sourceNamespace;
-            var guidRemap = BuildGuidRemap(manifest, fileData);
+            var guidRemap = BuildGuidRemap(manifest, fileData, dest);
             if (guidRemap.Count > 0)
                 Debug.LogWarning("[BelneFen] Remapped " + guidRemap.Count +
                     " colliding GUID(s) while installing " + manifest.id + ".");
@@ -724,6 +724,7 @@ namespace BelneFen.Importer
             }
             try
             {
+                if (replaceExisting && Directory.Exists(dest)) AssetDatabase.DeleteAsset(dest);
                 foreach (var f in manifest.files)
                 {
                     if (mergedFiles.Contains(f.path)) continue; // content belongs in the world assembly
@@ -899,7 +900,8 @@ namespace BelneFen.Importer
             {
                 string ext = Path.GetExtension(file);
                 if (ext != ".cs" && !SerializedAssetExts.Contains(ext)) continue;
-                if (File.ReadAllText(file).Contains(ns)) return true;
+                // whole dotted name only, so "X.Pkg_a_tool" is not found in "X.Pkg_a_toolkit"
+                if (Regex.IsMatch(File.ReadAllText(file), @"(?<![\w.])" + Regex.Escape(ns) + @"(?!\w)")) return true;
             }
             return false;
         }

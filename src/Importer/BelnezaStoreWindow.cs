@@ -563,6 +563,7 @@ namespace BelneFen.Importer
                 _listings = BelnezaStoreClient.ListPackages().packages;
                 // The cache is keyed by id@version, so it is cleared here to pick up images
                 // changed under the same version.
+                foreach (var old in _thumbs.Values) if (old != null) DestroyImmediate(old);
                 _thumbs.Clear();                 // re-fetch thumbs in case a listing's image changed
                 ReloadInstalled();
                 SetStatus(_listings.Count + " package(s).", false);
@@ -715,6 +716,13 @@ namespace BelneFen.Importer
                 pkg = FreshListing(pkg);
                 SetStatus("Updating " + pkg.id + " to v" + pkg.version + "…", false);
                 Repaint();
+                // Dependencies the new version adds are installed first, as on install.
+                var nv = BelnezaStoreClient.GetPackage(pkg.id).versions.Find(x => x.version == pkg.version);
+                foreach (var dep in BelnezaDependencyResolver.ResolveDependencies(nv != null ? nv.manifest?.dependencies : null, CombinedInstalled()))
+                {
+                    BelnezaPackageInstaller.Install(BelnezaStoreClient.DownloadPackage(dep.id, dep.version, dep.archiveSha, dep.signature), _world, replaceExisting: false, categoryOverride: CategoryForId(dep.id));
+                    ReloadInstalled();
+                }
                 var got = BelnezaStoreClient.DownloadPackage(pkg.id, pkg.version, pkg.archiveSha, pkg.signature);
                 var rec = BelnezaPackageInstaller.Update(got, _world, pkg.category);
                 ReloadInstalled();

@@ -559,7 +559,7 @@ namespace BelneFen.Publisher
             // Reading the file bytes means the texture's import settings have no effect on the
             // upload.
             var sw = new Texture2D(2, 2, TextureFormat.RGBA32, false);
-            if (!ImageConversion.LoadImage(sw, File.ReadAllBytes(path))) return null;
+            if (!ImageConversion.LoadImage(sw, File.ReadAllBytes(path))) { DestroyImmediate(sw); return null; }
 
             const int maxEdge = BelnezaPackageBuilder.MaxScreenshotEdge;
             Texture2D outTex = sw;

@@ -326,11 +326,12 @@ namespace BelneFen.Tools
                 if (!EditorUtility.DisplayDialog("Pull " + g.id + "?",
                         "This replaces the contents of " + folder + " with the store version of v" + g.latestVersion + " so you can edit it and publish an update.\n\nContinue?",
                         "Pull & overwrite", "Cancel")) return;
-                AssetDatabase.DeleteAsset(folder);
             }
             try
             {
                 byte[] bytes = Importer.BelnezaStoreClient.DownloadPackage(g.id, g.latestVersion, row.archiveSha, row.signature);
+                // the old contents go only once the store's copy is in hand
+                if (Directory.Exists(folder)) AssetDatabase.DeleteAsset(folder);
                 Directory.CreateDirectory(folder);
                 ExtractForEdit(bytes, folder);
                 AssetDatabase.Refresh();

@@ -40,6 +40,17 @@ namespace BelneFen.Tests
             return author;
         }
 
+        // alice's world scripts, one folder each: "Lamp" is alice.lamp in Assets/Lamp.
+        static string PublishWorldScripts(Harness h, params string[] names)
+        {
+            var author = h.Project("author");
+            foreach (var n in names) Harness.Package(author, "Assets/" + n, "alice." + n.ToLowerInvariant(), "Alice." + n, "world-script");
+            h.Open(author);
+            h.SignIn("tok-alice");
+            foreach (var n in names) h.Publish("Assets/" + n);
+            return author;
+        }
+
         static string UserProject(Harness h)
         {
             var user = h.Project("user");
@@ -132,6 +143,28 @@ namespace BelneFen.Tests
         }
 
         [Fact]
+        public void InstallRefusesDependencyRangesThatConflict()
+        {
+            using var h = new Harness();
+            var author = h.Project("author");
+            Harness.Package(author, "Assets/Lib", "alice.lib", "Alice.Lib", "world-script");
+            Harness.Package(author, "Assets/Mid", "alice.mid", "Alice.Mid", "world-script", deps: "{\"id\":\"alice.lib\",\"versionRange\":\"2.0.0\"}");
+            Harness.Package(author, "Assets/Top", "alice.top", "Alice.Top", "world-script",
+                deps: "{\"id\":\"alice.lib\",\"versionRange\":\"1.0.0\"},{\"id\":\"alice.mid\",\"versionRange\":\"*\"}");
+            h.Open(author);
+            h.SignIn("tok-alice");
+            h.Publish("Assets/Lib");
+            Harness.Package(author, "Assets/Lib", "alice.lib", "Alice.Lib", "world-script", "2.0.0");
+            h.Publish("Assets/Lib");
+            h.Publish("Assets/Mid");
+            Assert.Contains("alice.top@1.0.0 uploaded.", h.Publish("Assets/Top"));
+
+            var user = UserProject(h);
+            Assert.Contains("(error) ERROR: Version conflict on alice.lib: 1.0.0 does not satisfy '2.0.0'.", h.Click("<Install>"));
+            Assert.False(Directory.Exists(Path.Combine(user, "Assets/World/BelnezaPackages")));
+        }
+
+        [Fact]
         public void UpdateReplacesTheInstalledVersionAndKeepsItsGuids()
         {
             using var h = new Harness();
@@ -159,6 +192,38 @@ namespace BelneFen.Tests
         }
 
         [Fact]
+        public void UpdateInstallsAddedDependenciesAndKeepsTheOldVersionWhenRefused()
+        {
+            using var h = new Harness();
+            var author = PublishWorldScripts(h, "Lamp", "Bulb");
+            var user = UserProject(h);
+            h.Click("<Install>", 1, "Install");
+
+            // 1.1.0 needs alice.bulb; 1.2.0 adds an editor script outside an Editor folder.
+            string bulb = "{\"id\":\"alice.bulb\",\"versionRange\":\">=1.0.0\"}";
+            Harness.Package(author, "Assets/Lamp", "alice.lamp", "Alice.Lamp", "world-script", "1.1.0", bulb);
+            h.Open(author);
+            h.Publish("Assets/Lamp");
+            h.Open(user);
+            h.Do("menu BelneFen/BelneFen");
+            h.Click("<Refresh>");
+            Assert.Contains("Updated alice.lamp to v1.1.0.", h.Click("<Update to v1.1.0>", "Update"));
+            string lockPath = "Assets/World/BelnezaPackages/installed.json";
+            Assert.Contains("\"id\": \"alice.bulb\"", Harness.Read(user, lockPath));
+
+            Harness.Package(author, "Assets/Lamp", "alice.lamp", "Alice.Lamp", "world-script", "1.2.0", bulb);
+            Harness.Write(author, "Assets/Lamp/Scripts/LampMenu.cs", "using UnityEditor;\nnamespace Alice.Lamp\n{\n    static class LampMenu { }\n}\n");
+            h.Open(author);
+            h.Publish("Assets/Lamp");
+            h.Open(user);
+            h.Do("menu BelneFen/BelneFen");
+            h.Click("<Refresh>");
+            Assert.Contains("editor-only scripts that are not inside an 'Editor' folder", h.Click("<Update to v1.2.0>", "Update"));
+            Assert.True(File.Exists(Path.Combine(user, "Assets/World/BelnezaPackages/alice.lamp/Scripts/LampMain.cs")));
+            Assert.Contains("\"version\": \"1.1.0\"", Harness.Read(user, lockPath));
+        }
+
+        [Fact]
         public void UninstallIsRefusedWhileAnotherPackageUsesIt()
         {
             using var h = new Harness();
@@ -169,6 +234,17 @@ namespace BelneFen.Tests
             Assert.Contains("Uninstalled alice.app.", h.Click("<Uninstall>"));
             Assert.Contains("Uninstalled alice.lib.", h.Click("<Uninstall>"));
             Assert.False(Directory.Exists(Path.Combine(user, "Assets/World/BelnezaPackages")));
+        }
+
+        [Fact]
+        public void UninstallIsNotRefusedByAPackageWhoseIdOnlyStartsTheSame()
+        {
+            using var h = new Harness();
+            PublishWorldScripts(h, "Tool", "Toolkit");
+            UserProject(h);
+            h.Click("<Install>", "Install");
+            h.Click("<Install>", "Install");
+            Assert.Contains("Uninstalled alice.tool.", h.Click("<Uninstall>", 1));
         }
 
         [Fact]

@@ -69,6 +69,15 @@ namespace BelneFen.Tests
             Assert.True(File.Exists(Path.Combine(other, "Assets/#User/lib/Scripts/LibMain.cs")));
             h.Do("focus Belneza Tools");
             Assert.Contains("Pulled alice.lib v1.1.0 into Assets/#User/lib.", h.Do("show"));
+
+            // A folder of that name without the package's config is replaced only once the download succeeds.
+            var third = h.Project("third");
+            Harness.Write(third, "Assets/#User/lib/Notes.txt", "mine");
+            h.Open(third);
+            h.Do("menu BelneFen/Belneza Tools");
+            System.Environment.SetEnvironmentVariable("BELNEZA_STORE_URL", "http://127.0.0.1:1");
+            Assert.Contains("(error) ERROR:", h.Click("<Edit & Update>", "Pull & overwrite"));
+            Assert.Equal("mine", Harness.Read(third, "Assets/#User/lib/Notes.txt"));
         }
 
         [Fact]
