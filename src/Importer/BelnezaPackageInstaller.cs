@@ -236,7 +236,7 @@ namespace BelneFen.Importer
             return TextAssetExts.Contains(Path.GetExtension(path));
         }
 
-        private static bool IsSerializedAsset(string path)
+        internal static bool IsSerializedAsset(string path)
         {
             return SerializedAssetExts.Contains(Path.GetExtension(path));
         }

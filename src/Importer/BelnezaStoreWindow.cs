@@ -731,11 +731,8 @@ namespace BelneFen.Importer
                 // have no world asmdef to edit.
                 if (!rec.folder.StartsWith("Assets/BelneFen/Imported"))
                 {
-                    BelnezaManifest um = null;
-                    // If the manifest can't be fetched, um stays null and the reference offer
-                    // still runs on the stripped asmdef references alone.
-                    try { var d = BelnezaStoreClient.GetPackage(pkg.id); var v = d.versions.Find(x => x.version == pkg.version); um = v != null ? v.manifest : null; } catch { /* manifest unavailable — degrade silently */ }
-                    refNote = OfferWorldReferences(um);
+                    // The new version's manifest was fetched above for its dependencies.
+                    refNote = OfferWorldReferences(nv != null ? nv.manifest : null);
                 }
                 SetStatus("Updated " + rec.id + " to v" + rec.version + "." + refNote, false);
             }
