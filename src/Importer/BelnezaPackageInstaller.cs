@@ -41,7 +41,7 @@ namespace BelneFen.Importer
         private static readonly Regex MetaGuidRe = new Regex(@"^guid:\s*([0-9a-fA-F]{32})\s*$", RegexOptions.Multiline);
         // lowercase author.name, each part usable in a folder, namespace and assembly name.
         private static readonly Regex PackageIdRe = new Regex(@"^[a-z0-9_]+(\.[a-z0-9_]+)+$");
-        internal static readonly Regex NamespaceRe2 = new Regex(@"^[A-Za-z_][A-Za-z0-9_]*(\.[A-Za-z_][A-Za-z0-9_]*)*$");
+        internal static readonly Regex NamespaceRe = new Regex(@"^[A-Za-z_][A-Za-z0-9_]*(\.[A-Za-z_][A-Za-z0-9_]*)*$");
         private static readonly Regex RefGuidRe = new Regex(@"^[0-9a-f]{32}$");
         private static readonly Regex RefNameRe = new Regex(@"^[A-Za-z0-9_][A-Za-z0-9_.\-]*$");
 
@@ -377,7 +377,7 @@ namespace BelneFen.Importer
                     manifest = JsonUtility.FromJson<BelnezaManifest>(r.ReadToEnd());
                 if (manifest == null || !IsSafePackageId(manifest.id))
                     throw new Exception("package has an invalid id");
-                if (string.IsNullOrEmpty(manifest.sourceNamespace) || !NamespaceRe2.IsMatch(manifest.sourceNamespace))
+                if (string.IsNullOrEmpty(manifest.sourceNamespace) || !NamespaceRe.IsMatch(manifest.sourceNamespace))
                     throw new Exception("package has an invalid source namespace");
                 if (manifest.files == null || manifest.files.Count == 0 || manifest.files.Count > 5000)
                     throw new Exception("package has an invalid file list");
@@ -450,7 +450,7 @@ namespace BelneFen.Importer
                 if (!WorldRootValid(world))
                     throw new Exception("Your world asmdef's Root Namespace is '" +
                         (string.IsNullOrEmpty(world.rootNamespace) ? "(empty)" : world.rootNamespace) +
-                        "', but Dorranix requires it to start with 'DorranixSpace.Worlds.'. Set the Root Namespace on that asmdef to '" +
+                        "', but Dorranix requires it to start with '" + WorldNamespacePrefix + "'. Set the Root Namespace on that asmdef to '" +
                         SuggestWorldRoot(world) + "' (select the .asmdef, Inspector > Root Namespace), then reinstall - or use the 'Fix world namespace' button in the store window to do it for you.");
                 if (string.IsNullOrEmpty(world.folder) || !Directory.Exists(world.folder))
                     throw new Exception("World folder not found: '" + world.folder + "'.");
@@ -467,7 +467,7 @@ namespace BelneFen.Importer
                     " is read-only (locked by version control?). Unlock it and retry. " +
                     "Nothing was installed.");
             // on replace, the GUIDs of the previous install's .meta files are kept so references to them still resolve
-            var preservedAsmdefGuids = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            var preservedGuids = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             if (replaceExisting)
             {
                 if (Directory.Exists(dest))
@@ -481,7 +481,7 @@ namespace BelneFen.Importer
                         // "Scripts/X.cs".
                         string rel = metaFile.Replace('\\', '/').Substring(dest.Length + 1);
                         rel = rel.Substring(0, rel.Length - ".meta".Length);
-                        preservedAsmdefGuids[rel] = g.Groups[1].Value;
+                        preservedGuids[rel] = g.Groups[1].Value;
                     }
                     // The old folder stays until every check has passed, and BuildGuidRemap
                     // does not count its GUIDs as collisions. The preserved-GUID pass then maps
@@ -521,13 +521,13 @@ namespace BelneFen.Importer
                 Debug.LogWarning("[BelneFen] Remapped " + guidRemap.Count +
                     " colliding GUID(s) while installing " + manifest.id + ".");
             // map the package's .meta GUIDs back onto the ones the previous install used
-            if (preservedAsmdefGuids.Count > 0)
+            if (preservedGuids.Count > 0)
             {
                 foreach (var f in manifest.files)
                 {
                     if (!f.path.EndsWith(".meta")) continue;
                     string baseFile = f.path.Substring(0, f.path.Length - ".meta".Length);
-                    if (!preservedAsmdefGuids.TryGetValue(baseFile, out string keep)) continue;
+                    if (!preservedGuids.TryGetValue(baseFile, out string keep)) continue;
                     var m = MetaGuidRe.Match(Encoding.UTF8.GetString(fileData[f.path]));
                     if (!m.Success) continue;
                     string oldGuid = m.Groups[1].Value;
@@ -576,7 +576,7 @@ namespace BelneFen.Importer
                     // editor-only package asmdefs keep an assembly of their own under a unique baked name.
                     string pkgIdToken = "BelnezaPkgEditor." + manifest.id.Replace('.', '_');
                     var asmdefEditorNs = new Dictionary<string, string>(); // package asmdef rootNamespace -> baked namespace
-                    var usedEditorNsFolders = new HashSet<string>();
+                    var usedEditorAsmNames = new HashSet<string>();
                     foreach (var f in manifest.files)
                     {
                         if (!f.path.EndsWith(".asmdef")) continue;
@@ -598,14 +598,14 @@ namespace BelneFen.Importer
                             // A second editor asmdef with the same baked name gets a distinct
                             // assembly name: the last dotted part of its own name, or "Asm<n>".
                             // Its root namespace (index 1) keeps the shared bakedName.
-                            if (usedEditorNsFolders.Contains(distinctBakedName))
+                            if (usedEditorAsmNames.Contains(distinctBakedName))
                             {
                                 string suffix = (!string.IsNullOrEmpty(pkgAsmName) && pkgAsmName.Contains("."))
                                     ? pkgAsmName.Substring(pkgAsmName.LastIndexOf('.') + 1)
-                                    : "Asm" + usedEditorNsFolders.Count;
+                                    : "Asm" + usedEditorAsmNames.Count;
                                 distinctBakedName = pkgIdToken + "." + suffix;
                             }
-                            usedEditorNsFolders.Add(distinctBakedName);
+                            usedEditorAsmNames.Add(distinctBakedName);
                             // Value layout is [assembly name, root namespace]. Only editor-only
                             // asmdefs get an entry, so ownAsmdefDirs below covers only their
                             // folders.
@@ -707,14 +707,14 @@ namespace BelneFen.Importer
                         // "BelnezaPkgEditor.a_b_Tools_Editor", written as
                         // "Tools/Editor/BelnezaPkgEditor.a_b_Tools_Editor.asmdef".
                         string idToken = (editorDir.Length == 0 ? "root" : editorDir.Replace('/', '_')).Replace(" ", "_");
-                        string blockName = "BelnezaPkgEditor." + manifest.id.Replace('.', '_') + "_" + idToken;
+                        string editorAsmName = pkgIdToken + "_" + idToken;
                         // The world asmdef is referenced by GUID when it is known; otherwise the
                         // references array is left empty.
                         string parentRef = string.IsNullOrEmpty(worldAsmdefGuid) ? ""
                             : "\n        \"GUID:" + worldAsmdefGuid + "\"\n    ";
-                        string asmdefJson = "{\n    \"name\": \"" + blockName + "\",\n    \"references\": [" + parentRef +
+                        string asmdefJson = "{\n    \"name\": \"" + editorAsmName + "\",\n    \"references\": [" + parentRef +
                             "],\n    \"includePlatforms\": [\n        \"Editor\"\n    ],\n    \"autoReferenced\": true\n}\n";
-                        string outPath = (editorDir.Length == 0 ? "" : editorDir + "/") + blockName + ".asmdef";
+                        string outPath = (editorDir.Length == 0 ? "" : editorDir + "/") + editorAsmName + ".asmdef";
                         editorFiles[outPath] = Encoding.UTF8.GetBytes(asmdefJson);
                         // A new GUID on every install, so a reinstall gives this generated asmdef
                         // a different GUID.
@@ -749,8 +749,8 @@ namespace BelneFen.Importer
                                 if (outRel.EndsWith(".cs")) text = RebaseNamespaces(text, manifest.sourceNamespace, baked, csNsMap);
                                 else if (outRel.EndsWith(".asmdef"))
                                 {
-                                    string[] meta = asmdefTargets[outRel];
-                                    text = PatchAsmdef(text, meta[0], meta[1], asmdefNameRemap, depMap);
+                                    string[] target = asmdefTargets[outRel];
+                                    text = PatchAsmdef(text, target[0], target[1], asmdefNameRemap, depMap);
                                 }
                                 else if (IsSerializedAsset(outRel)) text = RebaseSerializedAsset(text, manifest.sourceNamespace, baked, csNsMap, asmdefNameRemap);
                             }
@@ -877,12 +877,12 @@ namespace BelneFen.Importer
                 if (File.Exists(lockPath)) File.Delete(lockPath);
                 if (File.Exists(lockPath + ".meta")) File.Delete(lockPath + ".meta");
                 // drop the now-empty root folder
-                string lockDir0 = Path.GetDirectoryName(lockPath).Replace('\\', '/');
+                string lockDir = Path.GetDirectoryName(lockPath).Replace('\\', '/');
                 // The root is removed only when nothing else, including other .meta files, remains
                 // in it.
-                if (Directory.Exists(lockDir0) && Directory.GetFileSystemEntries(lockDir0).Length == 0)
+                if (Directory.Exists(lockDir) && Directory.GetFileSystemEntries(lockDir).Length == 0)
                 {
-                    AssetDatabase.DeleteAsset(lockDir0);
+                    AssetDatabase.DeleteAsset(lockDir);
                 }
             }
             else
@@ -937,7 +937,7 @@ namespace BelneFen.Importer
         public static WorldInfo WorldFromAsmdef(string path)
         {
             var w = WorldFromAsmdefLoose(path);
-            if (w == null || !w.rootNamespace.StartsWith("DorranixSpace.Worlds.")) return null;
+            if (w == null || !w.rootNamespace.StartsWith(WorldNamespacePrefix)) return null;
             return w;
         }
 
@@ -1001,14 +1001,14 @@ namespace BelneFen.Importer
         public static bool WorldRootValid(WorldInfo w)
         {
             return w != null && !string.IsNullOrEmpty(w.rootNamespace)
-                && w.rootNamespace.StartsWith("DorranixSpace.Worlds.", StringComparison.Ordinal);
+                && w.rootNamespace.StartsWith(WorldNamespacePrefix, StringComparison.Ordinal);
         }
 
         // the current root namespace under the required prefix, keeping only valid identifier parts.
         public static string SuggestWorldRoot(WorldInfo w)
         {
             string current = (w != null ? w.rootNamespace : null) ?? "";
-            if (current.StartsWith("DorranixSpace.Worlds.", StringComparison.Ordinal)) return current;
+            if (current.StartsWith(WorldNamespacePrefix, StringComparison.Ordinal)) return current;
             // Non-identifier characters are removed and parts starting with a digit are dropped.
             // "My-World.3D.Core" gives "DorranixSpace.Worlds.MyWorld.Core", and nothing usable
             // gives ".MyWorld".
@@ -1017,7 +1017,7 @@ namespace BelneFen.Importer
                 .Where(p => p.Length > 0 && (char.IsLetter(p[0]) || p[0] == '_'))
                 .ToArray();
             string tail = parts.Length != 0 ? string.Join(".", parts) : "MyWorld";
-            return "DorranixSpace.Worlds." + tail;
+            return WorldNamespacePrefix + tail;
         }
 
         // sets rootNamespace, adding the field after "name" (or at the top) when it is missing.
@@ -1072,7 +1072,7 @@ namespace BelneFen.Importer
             if (string.IsNullOrEmpty(world.folder) || !Directory.Exists(world.folder)) return null;
             foreach (var file in Directory.GetFiles(world.folder, "*.asmdef", SearchOption.TopDirectoryOnly))
             {
-                if (File.ReadAllText(file).Contains("DorranixSpace.Worlds."))
+                if (File.ReadAllText(file).Contains(WorldNamespacePrefix))
                     return file.Replace('\\', '/');
             }
             return null;
