@@ -39,9 +39,9 @@ namespace BelneFen.Importer {
                         byte[] hash = sha.ComputeHash(data);
                         // SetHashAlgorithm must name the same algorithm as the hash computed
                         // above, or every signature fails to verify.
-                        var des = new RSAPKCS1SignatureDeformatter(rsa);
-                        des.SetHashAlgorithm("SHA256");
-                        return des.VerifySignature(hash, Convert.FromBase64String(signatureB64));
+                        var deformatter = new RSAPKCS1SignatureDeformatter(rsa);
+                        deformatter.SetHashAlgorithm("SHA256");
+                        return deformatter.VerifySignature(hash, Convert.FromBase64String(signatureB64));
                     }
                 }
             } catch {

@@ -210,7 +210,7 @@ namespace BelneFen.Importer
                 hint.x += 16; // after the magnifier icon
                 GUI.Label(hint, "Search packages…", BelnezaStyle.Meta);
             }
-            BelnezaStyle.Divider1();
+            BelnezaStyle.DividerLine();
             EditorGUILayout.Space(4);
         }
 

@@ -125,7 +125,7 @@ namespace BelneFen.Shared
             // The first matching suffix wins; "x.cs.meta" does not end in ".cs", so it falls
             // through to "meta".
             if (p.EndsWith(".cs")) return "script";
-            if (p.EndsWith(".cs.meta") || p.EndsWith(".meta")) return "meta";
+            if (p.EndsWith(".meta")) return "meta";
             if (p.EndsWith(".prefab")) return "prefab";
             if (p.EndsWith(".mat")) return "material";
             if (p.EndsWith(".fbx") || p.EndsWith(".obj")) return "model";

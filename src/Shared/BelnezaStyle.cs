@@ -167,18 +167,17 @@ namespace BelneFen.Shared
             // Corner centres sit half a pixel inside to measure from pixel centres. With w=32 and
             // radius=6 the left centre is 5.5 and the right 25.5; pixel (0,0) is 60.5 away
             // squared, more than 36, so it is cleared.
-            float tl = radius - 0.5f, tr = w - radius - 0.5f, bl = radius - 0.5f, br = h - radius - 0.5f;
-            float brr = w - radius - 0.5f, bbr = h - radius - 0.5f;
+            float left = radius - 0.5f, right = w - radius - 0.5f, top = radius - 0.5f, bottom = h - radius - 0.5f;
             for (int y = 0; y < h; y++)
             {
                 for (int x = 0; x < w; x++)
                 {
                     bool inside = true;
                     // 0.5px doubles as cheap antialiasing on all four corners.
-                    if (x < radius && y < radius) { float dx = x - tl, dy = y - bl; if (dx * dx + dy * dy > rr) inside = false; }
-                    else if (x >= w - radius && y < radius) { float dx = x - tr, dy = y - bl; if (dx * dx + dy * dy > rr) inside = false; }
-                    else if (x < radius && y >= h - radius) { float dx = x - tl, dy = y - br; if (dx * dx + dy * dy > rr) inside = false; }
-                    else if (x >= w - radius && y >= h - radius) { float dx = x - brr, dy = y - bbr; if (dx * dx + dy * dy > rr) inside = false; }
+                    if (x < radius && y < radius) { float dx = x - left, dy = y - top; if (dx * dx + dy * dy > rr) inside = false; }
+                    else if (x >= w - radius && y < radius) { float dx = x - right, dy = y - top; if (dx * dx + dy * dy > rr) inside = false; }
+                    else if (x < radius && y >= h - radius) { float dx = x - left, dy = y - bottom; if (dx * dx + dy * dy > rr) inside = false; }
+                    else if (x >= w - radius && y >= h - radius) { float dx = x - right, dy = y - bottom; if (dx * dx + dy * dy > rr) inside = false; }
                     // Row-major with y as the row; the shape is symmetric, so the row order
                     // SetPixels expects does not change the result.
                     px[y * w + x] = inside ? fill : Color.clear;
@@ -208,8 +207,7 @@ namespace BelneFen.Shared
             // Width fixed to the measured text so the chip hugs its label instead of expanding
             // across the row.
             Rect r = GUILayoutUtility.GetRect(size.x, 18, GUILayout.Width(size.x));
-            var bg = new Color(color.r, color.g, color.b, 0.16f);
-            EditorGUI.DrawRect(r, bg);
+            EditorGUI.DrawRect(r, WithAlpha(color, 0.16f));
             // ChipText is shared, so its colour is restored after drawing and the next chip or
             // caller does not inherit this tint.
             var prev = ChipText.normal.textColor;
@@ -226,7 +224,7 @@ namespace BelneFen.Shared
             Chip(status, c);
         }
 
-        public static void Divider1()
+        public static void DividerLine()
         {
             // One pixel tall and full width.
             Rect r = GUILayoutUtility.GetRect(1, 1, GUILayout.ExpandWidth(true));

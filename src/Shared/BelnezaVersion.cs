@@ -3,7 +3,6 @@ using System.Net.Http;
 using System.Threading.Tasks;
 using UnityEngine;
 using UnityEditor;
-using BelneFen.Shared;
 
 namespace BelneFen.Shared
 {
@@ -224,7 +223,7 @@ namespace BelneFen.Shared
             var style = new GUIStyle(EditorStyles.miniLabel);
             style.normal.textColor = BelnezaStyle.TextMute;
             // Single source: see BelnezaVersion.Current.
-            GUILayout.Label("BelneFen  v" + BelnezaVersion.Current, style);
+            GUILayout.Label("BelneFen  v" + Current, style);
             EditorGUILayout.EndHorizontal();
         }
 
@@ -236,7 +235,7 @@ namespace BelneFen.Shared
                 new GUIStyle(EditorStyles.helpBox) { normal = { background = BelnezaStyle.BannerBg }, border = new RectOffset(6, 6, 6, 6) });
             var msg = new GUIStyle(EditorStyles.label) { wordWrap = true };
             msg.normal.textColor = BelnezaStyle.Amber;
-            GUILayout.Label("Update available: v" + Latest + "  (you have v" + BelnezaVersion.Current + ")", msg);
+            GUILayout.Label("Update available: v" + Latest + "  (you have v" + Current + ")", msg);
             GUILayout.FlexibleSpace();
             if (GUILayout.Button("Update", BelnezaStyle.SecondaryBtn, GUILayout.Width(96)))
                 BelneFen.Tools.BelnezaToolsWindow.OpenAndUpdate();
