@@ -92,9 +92,8 @@ namespace BelneFen.Importer {
 
         // True unless the store is a loopback/localhost host (local dev testing).
         private static bool IsRemoteHost() {
-            Uri u;
             // An unparsable URL counts as remote, which keeps the signature gate on.
-            if (!Uri.TryCreate(ServerUrl, UriKind.Absolute, out u)) return true;
+            if (!Uri.TryCreate(ServerUrl, UriKind.Absolute, out var u)) return true;
             return !u.IsLoopback && !string.Equals(u.Host, "localhost");
         }
 
@@ -177,8 +176,7 @@ namespace BelneFen.Importer {
 
         // https for anything non-loopback.
         public static void RequireSafeUrl() {
-            Uri u;
-            if (!Uri.TryCreate(ServerUrl, UriKind.Absolute, out u)) throw new Exception("invalid server URL: " + ServerUrl);
+            if (!Uri.TryCreate(ServerUrl, UriKind.Absolute, out var u)) throw new Exception("invalid server URL: " + ServerUrl);
             bool loopback = u.IsLoopback || u.Host == "localhost";
             // Plain http is allowed only for a loopback host. The default store URL is https, so
             // this check passes for it.

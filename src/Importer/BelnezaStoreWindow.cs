@@ -234,10 +234,8 @@ namespace BelneFen.Importer
 
             var worlds = BelnezaPackageInstaller.DetectWorlds();
             if (worlds.Count > 0) menu.AddSeparator("");
-            foreach (var wl in worlds)
+            foreach (var w in worlds)
             {
-                // Each menu callback captures its own world.
-                var w = wl;
                 bool isCur = !auto && cur == w.asmdefGuid;
                 menu.AddItem(new GUIContent(w.rootNamespace + "   (" + w.folder + ")"), isCur, () =>
                 {
@@ -570,8 +568,7 @@ namespace BelneFen.Importer
             }
             catch (Exception ex)
             {
-                var root = Root(ex);
-                SetStatus("ERROR: " + root.Message, true);
+                SetStatus("ERROR: " + Root(ex).Message, true);
             }
         }
 
@@ -612,11 +609,11 @@ namespace BelneFen.Importer
                 // The manifest comes from the exact listed version. Otherwise it comes from the
                 // first version entry, and with no entries at all it is null and no dependencies
                 // are resolved.
-                var reqDeps = detail.versions.Find(v => v.version == pkg.version)
+                var listedVersion = detail.versions.Find(v => v.version == pkg.version)
                               ?? (detail.versions.Count > 0 ? detail.versions[0] : null);
                 // Dependencies found in either lock count as already present, so a standalone copy
                 // satisfies a world package's dependency and vice versa.
-                var toInstall = BelnezaDependencyResolver.ResolveDependencies(reqDeps != null ? reqDeps.manifest?.dependencies : null, CombinedInstalled());
+                var toInstall = BelnezaDependencyResolver.ResolveDependencies(listedVersion != null ? listedVersion.manifest?.dependencies : null, CombinedInstalled());
                 // The confirmation comes after resolving but before any download, so cancelling
                 // leaves the project untouched.
                 if (!ConfirmInstall(pkg, toInstall)) { SetStatus("Cancelled.", false); return; }
@@ -641,17 +638,17 @@ namespace BelneFen.Importer
                 var rec = BelnezaPackageInstaller.Install(got, _world, replaceExisting: false, categoryOverride: pkg.category);
                 ReloadInstalled();
                 // World-bound and standalone installs are told apart only by this folder prefix.
-                bool worldPkg = !rec.folder.StartsWith("Assets/BelneFen/Imported");
-                var refNote = worldPkg ? OfferWorldReferences(reqDeps != null ? reqDeps.manifest : null) : "";
-                string noWorld = worldPkg ? ". Check the console compiles clean before uploading your world." : ". Installed to Assets/BelneFen/Imported (standalone, not tied to a world).";
+                bool worldPkg = !rec.folder.StartsWith(BelnezaPackageInstaller.StandaloneRoot);
+                var refNote = worldPkg ? OfferWorldReferences(listedVersion != null ? listedVersion.manifest : null) : "";
+                string installNote = worldPkg ? ". Check the console compiles clean before uploading your world." : ". Installed to " + BelnezaPackageInstaller.StandaloneRoot + " (standalone, not tied to a world).";
                 string usingLine = worldPkg && !string.IsNullOrEmpty(rec.bakedNamespace)
                     ? "\nTo use it from your own scripts:  using " + rec.bakedNamespace + ";  (copied to clipboard)" : "";
                 // The clipboard is overwritten only when the using line is shown.
                 if (usingLine.Length > 0) EditorGUIUtility.systemCopyBuffer = "using " + rec.bakedNamespace + ";";
                 SetStatus("Installed " + rec.id + "@" + rec.version +
-                          (toInstall.Count > 0 ? " + " + toInstall.Count + " dependency(ies)" : "") + noWorld + refNote + usingLine, false);
+                          (toInstall.Count > 0 ? " + " + toInstall.Count + " dependency(ies)" : "") + installNote + refNote + usingLine, false);
             }
-            catch (Exception ex) { var root = Root(ex); SetStatus("ERROR: " + root.Message, true); }
+            catch (Exception ex) { SetStatus("ERROR: " + Root(ex).Message, true); }
         }
 
         /// <summary>Offer the packages this one suggests / that its scripts use. Primary source: the manifest's
@@ -717,8 +714,8 @@ namespace BelneFen.Importer
                 SetStatus("Updating " + pkg.id + " to v" + pkg.version + "…", false);
                 Repaint();
                 // Dependencies the new version adds are installed first, as on install.
-                var nv = BelnezaStoreClient.GetPackage(pkg.id).versions.Find(x => x.version == pkg.version);
-                foreach (var dep in BelnezaDependencyResolver.ResolveDependencies(nv != null ? nv.manifest?.dependencies : null, CombinedInstalled()))
+                var newVersion = BelnezaStoreClient.GetPackage(pkg.id).versions.Find(x => x.version == pkg.version);
+                foreach (var dep in BelnezaDependencyResolver.ResolveDependencies(newVersion != null ? newVersion.manifest?.dependencies : null, CombinedInstalled()))
                 {
                     BelnezaPackageInstaller.Install(BelnezaStoreClient.DownloadPackage(dep.id, dep.version, dep.archiveSha, dep.signature), _world, replaceExisting: false, categoryOverride: CategoryForId(dep.id));
                     ReloadInstalled();
@@ -729,21 +726,21 @@ namespace BelneFen.Importer
                 string refNote = "";
                 // Only world installs get the reference offer; standalone packages under Imported
                 // have no world asmdef to edit.
-                if (!rec.folder.StartsWith("Assets/BelneFen/Imported"))
+                if (!rec.folder.StartsWith(BelnezaPackageInstaller.StandaloneRoot))
                 {
                     // The new version's manifest was fetched above for its dependencies.
-                    refNote = OfferWorldReferences(nv != null ? nv.manifest : null);
+                    refNote = OfferWorldReferences(newVersion != null ? newVersion.manifest : null);
                 }
                 SetStatus("Updated " + rec.id + " to v" + rec.version + "." + refNote, false);
             }
-            catch (Exception ex) { var root = Root(ex); SetStatus("ERROR: " + root.Message, true); }
+            catch (Exception ex) { SetStatus("ERROR: " + Root(ex).Message, true); }
         }
 
         private void Uninstall(string id)
         {
             // The lock is reloaded only after a successful uninstall.
             try { BelnezaPackageInstaller.Uninstall(id, _world); ReloadInstalled(); SetStatus("Uninstalled " + id + ".", false); }
-            catch (Exception ex) { var root = Root(ex); SetStatus("ERROR: " + root.Message, true); }
+            catch (Exception ex) { SetStatus("ERROR: " + Root(ex).Message, true); }
         }
 
         /// <summary>
