@@ -19,7 +19,6 @@ namespace BelneFen.Publisher
         private BelnezaPackageConfig _cfg = new BelnezaPackageConfig();
         private Texture2D _screenshot;
         private string _status = "";
-        private const string StoreUrl = "https://assetstore.example";
         private Vector2 _scroll;
         private bool _showDeps;
         private bool _dirty;
@@ -360,7 +359,7 @@ namespace BelneFen.Publisher
         {
             // Counts distinct asset paths, not references. One texture used by three prefabs
             // counts once.
-            static int DistinctCount(IEnumerable<BelnezaPackageBuilder.ExternalDep> bg) => bg.Select(x => x.asset).Distinct().Count();
+            static int DistinctCount(IEnumerable<BelnezaPackageBuilder.ExternalDep> deps) => deps.Select(x => x.asset).Distinct().Count();
             var missing = BelnezaPackageBuilder.FindExternalAssetDependencies(_folderPath);
             if (missing.Count == 0) return true;
             var groups = missing.GroupBy(m => m.asset).ToList();
@@ -558,22 +557,23 @@ namespace BelneFen.Publisher
             // The 2x2 size is a placeholder that LoadImage replaces with the image's real size.
             // Reading the file bytes means the texture's import settings have no effect on the
             // upload.
-            var sw = new Texture2D(2, 2, TextureFormat.RGBA32, false);
-            if (!ImageConversion.LoadImage(sw, File.ReadAllBytes(path))) { DestroyImmediate(sw); return null; }
+            var decoded = new Texture2D(2, 2, TextureFormat.RGBA32, false);
+            if (!ImageConversion.LoadImage(decoded, File.ReadAllBytes(path))) { DestroyImmediate(decoded); return null; }
 
             const int maxEdge = BelnezaPackageBuilder.MaxScreenshotEdge;
-            Texture2D outTex = sw;
-            if (sw.width > maxEdge || sw.height > maxEdge)
+            Texture2D outTex = decoded;
+            if (decoded.width > maxEdge || decoded.height > maxEdge)
             {
                 // Scales uniformly so the longest edge equals maxEdge. Example: if maxEdge were
                 // 1920, a 3840x1080 image would scale by 0.5 to 1920x540.
-                float s = Mathf.Min(maxEdge / (float)sw.width, maxEdge / (float)sw.height);
+                float s = Mathf.Min(maxEdge / (float)decoded.width, maxEdge / (float)decoded.height);
                 // Max(1, …) keeps a very thin image at least one pixel wide or tall.
-                int nw = Mathf.Max(1, Mathf.RoundToInt(sw.width * s)), nh = Mathf.Max(1, Mathf.RoundToInt(sw.height * s));
+                int nw = Mathf.Max(1, Mathf.RoundToInt(decoded.width * s)), nh = Mathf.Max(1, Mathf.RoundToInt(decoded.height * s));
                 var rt = RenderTexture.GetTemporary(nw, nh, 0, RenderTextureFormat.ARGB32);
                 var prev = RenderTexture.active;
-                // Blit resamples sw into the smaller temporary target, which is then read back.
-                Graphics.Blit(sw, rt);
+                // Blit resamples decoded into the smaller temporary target, which is then read
+                // back.
+                Graphics.Blit(decoded, rt);
                 RenderTexture.active = rt;
                 outTex = new Texture2D(nw, nh, TextureFormat.RGBA32, false);
                 outTex.ReadPixels(new Rect(0, 0, nw, nh), 0, 0);
@@ -585,11 +585,12 @@ namespace BelneFen.Publisher
             var png = outTex.EncodeToPNG();
             // PNG is kept if it is at or under MaxScreenshotBytes; otherwise JPEG at quality 85 is
             // sent. mime repeats the same comparison so the type matches the bytes.
-            var bytes = png.Length <= BelnezaPackageBuilder.MaxScreenshotBytes ? png : outTex.EncodeToJPG(85);            mime = png.Length <= BelnezaPackageBuilder.MaxScreenshotBytes ? "image/png" : "image/jpeg";
-            // outTex differs from sw only after a resize. The check keeps sw from being destroyed
-            // twice.
-            if (outTex != sw) DestroyImmediate(outTex);
-            DestroyImmediate(sw);
+            var bytes = png.Length <= BelnezaPackageBuilder.MaxScreenshotBytes ? png : outTex.EncodeToJPG(85);
+            mime = png.Length <= BelnezaPackageBuilder.MaxScreenshotBytes ? "image/png" : "image/jpeg";
+            // outTex differs from decoded only after a resize. The check keeps decoded from being
+            // destroyed twice.
+            if (outTex != decoded) DestroyImmediate(outTex);
+            DestroyImmediate(decoded);
             return bytes;
         }
 
