@@ -1,8 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Compression;
 using System.Net.Http;
 using System.Text;
+using BelneFen.Importer;
+using BelneFen.Publisher;
 using BelneFen.Shared;
 using UnityEditor;
 using UnityEngine;
@@ -16,8 +19,6 @@ namespace BelneFen.Tools
     /// </summary>
     public class BelnezaToolsWindow : EditorWindow
     {
-        private const string StoreUrl = "https://belneza.world";
-
         [MenuItem("BelneFen/Belneza Tools")]
         public static void Open()
         {
@@ -130,7 +131,7 @@ namespace BelneFen.Tools
                     bytes = c.GetByteArrayAsync(BelnezaVersion.DownloadUrl).Result;
                 // The archive is verified while still in memory. Nothing reaches disk or the
                 // importer unless the signature matches.
-                if (!Importer.BelnezaSigning.VerifyArchive(bytes, BelnezaVersion.Signature))
+                if (!BelnezaSigning.VerifyArchive(bytes, BelnezaVersion.Signature))
                 {
                     SetStatus("Update aborted: the download's signature is INVALID (tampered or wrong key). Not imported.", true);
                     return;
@@ -279,7 +280,7 @@ namespace BelneFen.Tools
             // one exists.
             if (local != null)
             {
-                BelneFen.Publisher.BelnezaPublisherWindow.OpenForFolder(local);
+                BelnezaPublisherWindow.OpenForFolder(local);
                 SetStatus("Opened your local copy of " + g.id + " (" + local + "). Your files are untouched — edit, bump the version, and upload.", false);
                 return;
             }
@@ -300,7 +301,7 @@ namespace BelneFen.Tools
                 try
                 {
                     string dir = Path.GetDirectoryName(cfgFile).Replace('\\', '/');
-                    var cfg = Publisher.BelnezaPackageConfig.Load(dir);
+                    var cfg = BelnezaPackageConfig.Load(dir);
                     if (cfg != null && cfg.id == id) return dir;
                 }
                 catch { }
@@ -329,13 +330,13 @@ namespace BelneFen.Tools
             }
             try
             {
-                byte[] bytes = Importer.BelnezaStoreClient.DownloadPackage(g.id, g.latestVersion, row.archiveSha, row.signature);
+                byte[] bytes = BelnezaStoreClient.DownloadPackage(g.id, g.latestVersion, row.archiveSha, row.signature);
                 // the old contents go only once the store's copy is in hand
                 if (Directory.Exists(folder)) AssetDatabase.DeleteAsset(folder);
                 Directory.CreateDirectory(folder);
                 ExtractForEdit(bytes, folder);
                 AssetDatabase.Refresh();
-                BelneFen.Publisher.BelnezaPublisherWindow.OpenForFolder(folder);
+                BelnezaPublisherWindow.OpenForFolder(folder);
                 SetStatus("Pulled " + g.id + " v" + g.latestVersion + " into " + folder + ". Edit the assets, bump the version in the Publisher, and upload your update.", false);
             }
             catch (Exception e) { SetStatus("ERROR: " + e.Message, true); }
@@ -345,7 +346,7 @@ namespace BelneFen.Tools
         {
             BelnezaManifest manifest = null;
             using (var ms = new MemoryStream(archive))
-            using (var zip = new System.IO.Compression.ZipArchive(ms, System.IO.Compression.ZipArchiveMode.Read))
+            using (var zip = new ZipArchive(ms, ZipArchiveMode.Read))
             {
                 foreach (var entry in zip.Entries)
                 {
@@ -356,7 +357,7 @@ namespace BelneFen.Tools
                     // because folders are created from each file's path.
                     if (!entry.FullName.StartsWith("files/") || entry.FullName.EndsWith("/")) continue;
                     string rel = entry.FullName.Substring("files/".Length);
-                    if (!Importer.BelnezaPackageInstaller.IsSafeRelPath(rel)) continue;
+                    if (!BelnezaPackageInstaller.IsSafeRelPath(rel)) continue;
                     string dest = folder + "/" + rel;
                     // Extra guard: destination must stay inside the folder.
                     string basePath = Path.GetFullPath(folder).Replace('\\', '/').TrimEnd('/') + "/";
@@ -369,7 +370,7 @@ namespace BelneFen.Tools
             }
             // Without a manifest the files stay extracted, but no .somnipackage.json is written.
             if (manifest == null) return;
-            var cfg = new BelneFen.Publisher.BelnezaPackageConfig
+            var cfg = new BelnezaPackageConfig
             {
                 id = manifest.id, name = manifest.name, version = manifest.version,
                 authorUsername = manifest.author != null ? manifest.author.username : "",
@@ -380,7 +381,7 @@ namespace BelneFen.Tools
             };
             // Each manifest dependency's version string is stored as the config's versionRange.
             if (manifest.dependencies != null) foreach (var d in manifest.dependencies)
-                cfg.dependencies.Add(new BelneFen.Publisher.BelnezaPackageConfig.Dep { id = d.id, versionRange = d.version });
+                cfg.dependencies.Add(new BelnezaPackageConfig.Dep { id = d.id, versionRange = d.version });
             cfg.Save(folder);
         }
 
@@ -389,7 +390,7 @@ namespace BelneFen.Tools
             if (!EditorUtility.DisplayDialog("Delete " + id + "?", "Delete this package and ALL its versions from the store? This cannot be undone.", "Delete", "Cancel")) return;
             // The id is escaped so it stays a single path segment. The list is reloaded afterwards
             // so the deleted package disappears.
-            try { Send(new HttpMethod("DELETE"), "/api/packages/" + Uri.EscapeDataString(id), null); Load(); }
+            try { Send(HttpMethod.Delete, "/api/packages/" + Uri.EscapeDataString(id), null); Load(); }
             catch (Exception e) { SetStatus("ERROR: " + e.Message, true); }
         }
 
