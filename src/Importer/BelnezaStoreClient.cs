@@ -11,7 +11,7 @@ using BelneFen.Publisher;
 namespace BelneFen.Importer {
     // BelneFen client.
     //
-    // Security hardening:
+    // Security:
     //   * The server is BelnezaConfig.StoreUrl, the one store every window talks to.
     //   * Plain http is rejected for a remote host. TLS is mandatory there.
     //
